@@ -5,6 +5,16 @@ using System.Diagnostics.Contracts;
 namespace Microsoft.Boogie {
   public partial class FreeCmd : Cmd
   {
+    Expr obj;
+    Record record;
+    Dictionary<string, Record> records;
+
+    public FreeCmd(IToken tok, Expr obj)
+      : base(tok) {
+      Contract.Requires(obj != null);
+      this.obj = obj;
+    }
+
     public override void Emit(TokenTextWriter stream, int level) {
       stream.WriteIndent(level);
       stream.Write("Free ");
@@ -120,6 +130,16 @@ namespace Microsoft.Boogie {
 
 public partial class AsyncCallCmd : CallCmd
   {
+    IdentifierExpr lhs;
+
+    /// <summary>
+    /// The call starts with no outputs; lhs, where given, receives the new thread's id.
+    /// </summary>
+    public AsyncCallCmd(IToken tok, string callee, ExprSeq ins, IdentifierExpr lhs)
+      : base(tok, callee, ins, new IdentifierExprSeq()) {
+      this.lhs = lhs;
+    }
+
     public override void Emit(TokenTextWriter stream, int level) {
       stream.Write(level, "async ");
       // The target is added to Outs only while printing, so it appears as an ordinary call output;
@@ -169,6 +189,14 @@ public partial class AsyncCallCmd : CallCmd
 
   public partial class JoinCmd : Cmd
   {
+    Expr tid;
+
+    public JoinCmd(IToken tok, Expr tid)
+      : base(tok) {
+      Contract.Requires(tid != null);
+      this.tid = tid;
+    }
+
     public override void Emit(TokenTextWriter stream, int level) {
       stream.WriteIndent(level);
       stream.Write("join ");
@@ -203,6 +231,16 @@ public partial class AsyncCallCmd : CallCmd
 
 public partial class ThrowCmd : ReturnCmd
 {
+  Expr ex;
+  public readonly CatchStmt catchStmt;
+
+  public ThrowCmd(IToken tok, Expr ex, CatchStmt catchStmt)
+    : base(tok) {
+    Contract.Requires(ex != null);
+    this.ex = ex;
+    this.catchStmt = catchStmt;
+  }
+
   public override void Emit(TokenTextWriter stream, int level) {
     stream.WriteIndent(level);
     stream.Write("throw ");
@@ -263,6 +301,9 @@ public partial class ThrowCmd : ReturnCmd
 
 	public partial class SubtypeDecl : Declaration
   {
+    IdentifierExpr subType;
+    IdentifierExpr superType;
+
     public SubtypeDecl(IToken tok, IdentifierExpr subt, IdentifierExpr supert)
       : base(tok) {
       this.subType = subt;

@@ -7,6 +7,15 @@ using Microsoft.Boogie;
 namespace Microsoft.Boogie {
 public class BeginAbstractCmd : Cmd
 {
+  public BeginAbstractCmd(IToken tok, IdentifierExprSeq vars, bool isRead, Expr assumption)
+    : base(tok)
+  {
+    Contract.Requires(vars != null);
+    this.varSeq = vars;
+    this.isRead = isRead;
+    this.expr = assumption;
+  }
+
   private IdentifierExprSeq varSeq;
   public IdentifierExprSeq Vars
   /*ensures result == varSeq;*/
@@ -55,9 +64,12 @@ public class BeginAbstractCmd : Cmd
     if(IsWrite) stream.Write(this, "w");
     stream.Write(this, " "); 
 
+    string sep = "";
     foreach (IdentifierExpr ie in this.varSeq)
     {
+      stream.Write(sep);
       ie.Emit(stream);
+      sep = ", ";
     }     
             
     stream.WriteLine(this, ";");
@@ -106,6 +118,13 @@ public class BeginAbstractCmd : Cmd
 
 public class EndAbstractCmd : Cmd
 {
+    public EndAbstractCmd(IToken tok, IdentifierExprSeq vars)
+      : base(tok)
+    {
+      Contract.Requires(vars != null);
+      this.varSeq = vars;
+    }
+
     IdentifierExprSeq varSeq;
     public IdentifierExprSeq Vars
     /*ensures result == varSeq;*/
@@ -123,9 +142,12 @@ public class EndAbstractCmd : Cmd
     Contract.Requires(stream != null);
     stream.Write(this, level, "endabstract ");
     stream.Write(this, " ");
+    string sep = "";
     foreach (IdentifierExpr ie in this.varSeq)
     {
+      stream.Write(sep);
       ie.Emit(stream);
+      sep = ", ";
     }       
     stream.WriteLine(this, ";");
   }
@@ -200,6 +222,8 @@ public class JoinStmt : APLStmt
 
 public partial class TryCatchStmt : APLStmt
 {
+  List<CatchStmt> catchList;
+
   public TryCatchStmt(IToken /*non-null*/ tok, string l, StmtList /*non-null*/ b, List<CatchStmt> /*non-null*/ cl)
     : base(tok, l, b)
   {
@@ -235,6 +259,18 @@ public partial class TryCatchStmt : APLStmt
 
 public partial class CatchStmt : APLStmt
 {
+  List<IdentifierExpr> labels;
+
+  /// <summary>
+  /// A catch with an empty body that goes to the block labelled gotoLabel.
+  /// </summary>
+  public CatchStmt(IToken tok, List<IdentifierExpr> l, string gotoLabel)
+    : this(tok, l, new StmtList(new List<BigBlock>()))
+  {
+    Contract.Requires(gotoLabel != null);
+    this.GotoLabel = gotoLabel;
+  }
+
   /// <summary>
   /// A catch never carries its own label at construction; a label is set later through AssignLabel.
   /// </summary>
@@ -319,6 +355,14 @@ public partial class CatchStmt : APLStmt
 
 public partial class FieldAssignLhs : AssignLhs
 {
+  Expr obj;
+  string fieldName;
+  Record record;
+  Dictionary<string, Record> records;
+  SimpleAssignLhs fieldMapLhs;
+  Type TypeAttr;
+  TypeParamInstantiation TypeParameters;
+
   public override Type Type
   {
     get

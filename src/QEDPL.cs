@@ -2,16 +2,19 @@ using System;
 using System.Linq;
 using System.Diagnostics;
 using System.Diagnostics.Contracts;
-using Microsoft.Boogie.GraphUtil;
 using Set = Microsoft.Boogie.GSet<object>;
 using System.Collections.Generic;
 using System.Numerics;
-using Microsoft.Boogie.VCExprAST;
 
 namespace Microsoft.Boogie
 {
 	public partial class MoverType
 	{
+		public bool Right;
+		public bool Left;
+		public bool RightFixed;
+		public bool LeftFixed;
+
 		public bool BothFixed
 		{
 		  [Pure]
@@ -288,6 +291,10 @@ namespace Microsoft.Boogie
 
     public partial class ForeachStmt : WhileCmd
     {
+        IdentifierExpr iterVar;
+        IdentifierExpr collVar;
+        QKeyValue attributes;
+
         public ForeachStmt(IToken tok, IdentifierExpr itervar, IdentifierExpr collvar, List<PredicateCmd> invs, StmtList b, QKeyValue kv)
             : base(tok, null, invs, b)
         {
@@ -340,6 +347,8 @@ namespace Microsoft.Boogie
 
       public partial class CallStmt : APLStmt
       {
+          CallCmd cmd;
+
           public CallStmt(IToken tok, string l, StmtList b, CallCmd c)
           : base(tok, l, b, null)
           {
@@ -385,6 +394,24 @@ namespace Microsoft.Boogie
 
       public partial class GatedAction : Cmd
       {
+          Expr gate;
+          Expr action;
+          IdentifierExprSeq mod;
+          Set readSet;
+          Set writeSet;
+
+          public GatedAction(IToken tok, Expr gate, Expr action, IdentifierExprSeq mod)
+            : base(tok)
+          {
+            Contract.Requires(gate != null);
+            Contract.Requires(action != null);
+            Contract.Requires(mod != null);
+            this.gate = gate;
+            this.action = action;
+            this.mod = mod;
+            ComputeReadWriteSets();
+          }
+
           /// <summary>
           /// Both sets are left empty.
           /// </summary>
@@ -454,6 +481,18 @@ namespace Microsoft.Boogie
 
       public partial class QHavocCmd : HavocCmd
     	{
+          public List<AssignLhs> Lhss;
+
+          /// <summary>
+          /// Vars starts empty; Typecheck fills it from the targets.
+          /// </summary>
+          public QHavocCmd(IToken tok, List<AssignLhs> lhss)
+            : base(tok, new IdentifierExprSeq())
+          {
+            Contract.Requires(lhss != null);
+            this.Lhss = lhss;
+          }
+
     			public override void Emit(TokenTextWriter stream, int level)
     	    {
     				Contract.Requires(stream != null);
@@ -543,6 +582,19 @@ namespace Microsoft.Boogie
 
       public partial class NewCmd : Cmd
       {
+        AssignLhs assignLhs;
+        Type recordType;
+        Record record;
+
+        public NewCmd(IToken tok, AssignLhs lhs, Type recordType)
+          : base(tok)
+        {
+          Contract.Requires(lhs != null);
+          Contract.Requires(recordType != null);
+          this.assignLhs = lhs;
+          this.recordType = recordType;
+        }
+
         public override void Emit(TokenTextWriter stream, int level)
         {
           Contract.Requires(stream != null);
