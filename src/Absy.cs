@@ -49,7 +49,7 @@ public class TokenTextWriter
     this.Write(text);
   }
 
-  // The node names whose text is written; the text is written as it is.
+  // node is the node the text belongs to; the text is written as it is.
   public void Write(Absy node, string text)
   {
     Contract.Requires(node != null);

@@ -93,7 +93,7 @@ public class HavocCmd : Cmd
 
 public class CallCmd : Cmd
 {
-  public readonly string callee;
+  private readonly string callee;
   public Procedure Proc;
   public ExprSeq Ins;
   public IdentifierExprSeq Outs;
