@@ -38,9 +38,11 @@ namespace Microsoft.Boogie {
       if (this.IsWrite)
         stream.Write(this, "w");
       stream.Write(this, " ");
-      // The names are written one after another with no separator between them.
+      string sep = "";
       foreach (IdentifierExpr ie in this.varSeq) {
+        stream.Write(sep);
         ie.Emit(stream);
+        sep = ", ";
       }
       stream.WriteLine(this, ";");
     }

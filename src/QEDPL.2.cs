@@ -41,8 +41,8 @@ namespace Microsoft.Boogie {
 
       /* Add record fields to modified variable set */
       if(tc.Frame != null) {
-        // Only the alloc map is added to the frame, and only once; the loop below compares
-        // declarations to avoid a duplicate entry.
+        // The alloc and owner maps that Desugar writes are added to the frame, each only once; the
+        // loop below compares declarations to avoid a duplicate entry.
         Variable v = this.record.GetFieldMap("alloc");
         if (v == null) {
           tc.Error(this.tok, "ERROR: Field name is invalid: " + this.record.Name + ".alloc");
@@ -55,6 +55,10 @@ namespace Microsoft.Boogie {
             }
           }
           if (!flag) {
+            tc.Frame.Add(new IdentifierExpr(Token.NoToken, v));
+          }
+          v = this.record.GetFieldMap("owner");
+          if (v != null && !tc.Frame.Exists(ie => ie.Decl == v)) {
             tc.Frame.Add(new IdentifierExpr(Token.NoToken, v));
           }
         }

@@ -376,9 +376,9 @@ public partial class FieldAssignLhs : AssignLhs
   {
     get
     {
-      // Unlike DeepAssignedVariable, this reads fieldMapLhs without a null check, so it needs a
-      // successful Typecheck first.
-      IdentifierExpr result = fieldMapLhs.DeepAssignedIdentifier;
+      // As with DeepAssignedVariable, before Typecheck or after an invalid field name fieldMapLhs is
+      // null and no identifier is reported.
+      IdentifierExpr result = fieldMapLhs == null ? null : fieldMapLhs.DeepAssignedIdentifier;
       return result;
     }
   }

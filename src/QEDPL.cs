@@ -538,7 +538,8 @@ namespace Microsoft.Boogie
     		      }
     		      foreach (AssignLhs lhs in Lhss)
     		      {
-    		        Vars.Add(lhs.DeepAssignedIdentifier);
+    		        if (lhs.DeepAssignedIdentifier != null)
+    		          Vars.Add(lhs.DeepAssignedIdentifier);
     		      }
 
     		      this.CheckAssignments(tc);
@@ -613,9 +614,9 @@ namespace Microsoft.Boogie
           record.Typecheck(tc);
           this.assignLhs.Typecheck(tc);
 
-          // When a modifies frame is present, the record's alloc map is added to it once, so
-          // allocation does not break the frame check. An existing entry with the same declaration
-          // is not duplicated.
+          // When a modifies frame is present, the record's alloc and owner maps, which Desugar
+          // writes, are added to it once each, so allocation does not break the frame check. An
+          // existing entry with the same declaration is not duplicated.
           if (tc.Frame != null) {
             Variable allocMap = record.GetFieldMap("alloc");
             if (allocMap == null) {
@@ -630,6 +631,10 @@ namespace Microsoft.Boogie
               }
               if (!addAlloc) {
                 tc.Frame.Add(new IdentifierExpr(Token.NoToken, allocMap));
+              }
+              Variable ownerMap = record.GetFieldMap("owner");
+              if (ownerMap != null && !tc.Frame.Exists(id => id.Decl == ownerMap)) {
+                tc.Frame.Add(new IdentifierExpr(Token.NoToken, ownerMap));
               }
             }
           }

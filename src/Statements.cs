@@ -53,8 +53,9 @@ namespace Microsoft.Boogie
             foreach (AssignLhs lhs in Lhss)
             {
                 // The deep assigned identifier is collected, so a havoc of a map element or field
-                // records the whole root variable as modified.
-                this.Vars.Add(lhs.DeepAssignedIdentifier);
+                // records the whole root variable as modified; an invalid field reports none.
+                if (lhs.DeepAssignedIdentifier != null)
+                    this.Vars.Add(lhs.DeepAssignedIdentifier);
             }
 
             // This runs after Vars is rebuilt because the assignment check reads the refreshed

@@ -11,7 +11,7 @@ public class ResolveTests
   }
 
   [Fact]
-  public void NewAndFreeFindTheRecordAndPutItsAllocMapIntoTheFrameOnce()
+  public void NewAndFreeFindTheRecordAndPutItsAllocAndOwnerMapsIntoTheFrameOnce()
   {
     ResolutionContext rc = Program();
     IdentifierExprSeq frame = new IdentifierExprSeq();
@@ -21,7 +21,10 @@ public class ResolveTests
     FreeCmd free = new FreeCmd(Tok, Id("y"));
     Check(rc, free, frame);
     Assert.Equal(0, tc.ErrorCount + rc.ErrorCount);
-    Assert.Equal("Node.alloc", Names(frame));
+    Assert.Equal("Node.alloc, Node.owner", Names(frame));
+    IdentifierExprSeq freeFrame = new IdentifierExprSeq();
+    Check(rc, free, freeFrame);
+    Assert.Equal("Node.alloc, Node.owner", Names(freeFrame));
     Assert.Equal("Node.alloc, Node.owner, x", Assigned(alloc));
     Assert.Equal("Node.alloc, Node.owner", Assigned(free));
   }
@@ -108,7 +111,7 @@ public class ResolveTests
     NewCmd noAlloc = new NewCmd(Tok, Lhs("r"), new UnresolvedTypeIdentifier(Tok, "R"));
     NewCmd noOwner = new NewCmd(Tok, Lhs("c"), new UnresolvedTypeIdentifier(Tok, "Cell"));
     FreeCmd freeNoOwner = new FreeCmd(Tok, Id("c"));
-    FieldAssignLhs badField = new FieldAssignLhs(Tok, Id("x"), "prev");
+    QHavocCmd badField = new QHavocCmd(Tok, new List<AssignLhs> { new FieldAssignLhs(Tok, Id("x"), "prev") });
     string printed = Printed(() =>
     {
       tc = Check(rc, noAlloc, new IdentifierExprSeq());
