@@ -18,6 +18,7 @@ public class ResolveTests
     NewCmd alloc = new NewCmd(Tok, Lhs("x"), new UnresolvedTypeIdentifier(Tok, "Node"));
     TypecheckingContext tc = Check(rc, alloc, frame);
     alloc.Typecheck(tc);
+    Assert.Equal("Node.alloc, Node.owner", Names(frame));
     FreeCmd free = new FreeCmd(Tok, Id("y"));
     Check(rc, free, frame);
     Assert.Equal(0, tc.ErrorCount + rc.ErrorCount);
