@@ -22,8 +22,7 @@ public class BeginAbstractCmd : Cmd
   {
     get
     {
-      IdentifierExprSeq result = this.varSeq;
-      return result;
+      return this.varSeq;
     }
   }
 
@@ -50,8 +49,7 @@ public class BeginAbstractCmd : Cmd
   {
     get
     {
-      Expr result = this.expr;
-      return result;
+      return this.expr;
     }
   }
     
@@ -108,11 +106,9 @@ public class BeginAbstractCmd : Cmd
   {
     Contract.Requires(visitor != null);
     // The visitor must return a BeginAbstractCmd; a null result fails the assertion below.
-    BeginAbstractCmd rc_abscmd = visitor.VisitAbstractCmd(this);
-    {
-      Contract.Assert(rc_abscmd != null);
-      return ((Absy) rc_abscmd);
-    }
+    BeginAbstractCmd result = visitor.VisitAbstractCmd(this);
+    Contract.Assert(result != null);
+    return result;
   }
 }
 
@@ -130,10 +126,7 @@ public class EndAbstractCmd : Cmd
     /*ensures result == varSeq;*/
     {
       get {
-        {
-            IdentifierExprSeq result = this.varSeq;
-            return result;
-        }
+        return this.varSeq;
       }
     }
 
@@ -182,11 +175,9 @@ public class EndAbstractCmd : Cmd
   public override Absy StdDispatch(StandardVisitor visitor)
   {
     Contract.Requires(visitor != null);
-    EndAbstractCmd rc_abscmd = visitor.VisitEndAbstractCmd(this);
-    {
-      Contract.Assert(rc_abscmd != null);
-      return ((Absy) rc_abscmd);
-    }
+    EndAbstractCmd result = visitor.VisitEndAbstractCmd(this);
+    Contract.Assert(result != null);
+    return result;
   }
 }
 
@@ -313,8 +304,7 @@ public partial class CatchStmt : APLStmt
     get
     /*ensures result == gotoBlock;*/
     {
-      Block result = gotoBlock;
-      return result;
+      return gotoBlock;
     }
   }
 
@@ -367,8 +357,7 @@ public partial class FieldAssignLhs : AssignLhs
   {
     get
     {
-      Type result = this.TypeAttr;
-      return result;
+      return this.TypeAttr;
     }
   }
     
@@ -378,8 +367,7 @@ public partial class FieldAssignLhs : AssignLhs
     {
       // As with DeepAssignedVariable, before Typecheck or after an invalid field name fieldMapLhs is
       // null and no identifier is reported.
-      IdentifierExpr result = fieldMapLhs == null ? null : fieldMapLhs.DeepAssignedIdentifier;
-      return result;
+      return fieldMapLhs == null ? null : fieldMapLhs.DeepAssignedIdentifier;
     }
   }
 
@@ -389,8 +377,7 @@ public partial class FieldAssignLhs : AssignLhs
     {
       // Before Typecheck, or when the field name was invalid, fieldMapLhs is null and no variable
       // is reported.
-      Variable result = fieldMapLhs == null ? null : fieldMapLhs.DeepAssignedVariable;
-      return result;
+      return fieldMapLhs == null ? null : fieldMapLhs.DeepAssignedVariable;
     }
   }
 
@@ -448,10 +435,8 @@ public partial class FieldAssignLhs : AssignLhs
       if (tc.Frame != null)
       {
         bool exists = false;
-        foreach (object frameItem in tc.Frame)
+        foreach (IdentifierExpr id in tc.Frame)
         {
-          // Frame entries are assumed to be IdentifierExpr; any other item makes this cast throw.
-          IdentifierExpr id = (IdentifierExpr) frameItem;
           Contract.Assert(id != null);
           if (id.Decl == fdVar)
           {
@@ -476,19 +461,14 @@ public partial class FieldAssignLhs : AssignLhs
   {
     get
     {
-      NAryExpr _rc_naryexpr = null;
+      NAryExpr fieldSelect;
       // Before Typecheck the record is unknown, so the record-free form of FieldSelect is used.
       if (this.record != null)
-        _rc_naryexpr = (Expr.FieldSelect(this.tok, this.obj, this.fieldName, this.record));
+        fieldSelect = Expr.FieldSelect(this.tok, this.obj, this.fieldName, this.record);
       else
-        _rc_naryexpr = (Expr.FieldSelect(this.tok, this.obj, this.fieldName));
-      _rc_naryexpr.TypeParameters = this.TypeParameters;
-      NAryExpr naryExpr = _rc_naryexpr;
-      Expr _rc_naryexpr1 = ((Expr) naryExpr);
-      {
-        Contract.Assert(_rc_naryexpr1 != null);
-        return ((Expr) _rc_naryexpr1);
-      }
+        fieldSelect = Expr.FieldSelect(this.tok, this.obj, this.fieldName);
+      fieldSelect.TypeParameters = this.TypeParameters;
+      return fieldSelect;
     }
   }
 
@@ -500,9 +480,8 @@ public partial class FieldAssignLhs : AssignLhs
     Contract.Assert(this.fieldMapLhs != null);
     // The right-hand side becomes a store of rhs into the field of obj, and that updated value is
     // assigned to the field map, so "o.f := e" becomes "fieldmap := store(o, f, e)".
-    NAryExpr _rc_naryexpr = (Expr.FieldStore(this.tok, this.obj, this.fieldName, rhs, this.record));
-    _rc_naryexpr.TypeParameters = this.TypeParameters;
-    Expr update = ((Expr) _rc_naryexpr);
+    NAryExpr update = Expr.FieldStore(this.tok, this.obj, this.fieldName, rhs, this.record);
+    update.TypeParameters = this.TypeParameters;
     Contract.Assert(update != null);
     this.fieldMapLhs.AsSimpleAssignment(update, out simpleLhs, out simpleRhs);
   }
@@ -510,10 +489,7 @@ public partial class FieldAssignLhs : AssignLhs
   public override Absy StdDispatch(StandardVisitor visitor)
   {
     Contract.Requires(visitor != null);
-    Absy rc_faslhs = visitor.VisitFieldAssignLhs(this);
-    {
-      return rc_faslhs;
-    }
+    return visitor.VisitFieldAssignLhs(this);
   }
 }
 }

@@ -29,7 +29,7 @@ namespace Microsoft.Boogie {
       // Find the field type name
       foreach (string fieldTypeName in this.records.Keys) {
         if (Record.GetNameFromType(tp) == fieldTypeName) {
-          this.record = (Record) this.records[fieldTypeName];
+          this.record = this.records[fieldTypeName];
           break;
         }
       }
@@ -101,8 +101,7 @@ namespace Microsoft.Boogie {
 
     public override Absy StdDispatch(StandardVisitor visitor) {
       Contract.Assert(visitor.TargetLang == Visitor.Lang.QEDPL);
-      FreeCmd result = visitor.VisitFreeCmd(this);
-      return result;
+      return visitor.VisitFreeCmd(this);
     }
 
     public override void Resolve(ResolutionContext rc) {
@@ -186,8 +185,7 @@ public partial class AsyncCallCmd : CallCmd
 
     public override Absy StdDispatch(StandardVisitor visitor) {
       Contract.Assert(visitor.TargetLang == Visitor.Lang.QEDPL);
-      AsyncCallCmd result = visitor.VisitAsyncCallCmd(this);
-      return result;
+      return visitor.VisitAsyncCallCmd(this);
     }
 	}
 
@@ -228,8 +226,7 @@ public partial class AsyncCallCmd : CallCmd
 
     public override Absy StdDispatch(StandardVisitor visitor) {
       Contract.Assert(visitor.TargetLang == Visitor.Lang.QEDPL);
-      JoinCmd result = visitor.VisitJoinCmd(this);
-      return result;
+      return visitor.VisitJoinCmd(this);
     }
   }
 
@@ -279,8 +276,7 @@ public partial class ThrowCmd : ReturnCmd
     List<IdentifierExpr> exList = new List<IdentifierExpr>();
     exList.Add(new IdentifierExpr(Token.NoToken, "ExBreak"));
     CatchStmt catchStmt = new CatchStmt(Token.NoToken, exList, breakEnclosure.LabelName + "_done" );
-    ThrowCmd newThrowCmd = new ThrowCmd(breakCmd.tok, new IdentifierExpr(Token.NoToken, "ExBreak"), catchStmt);
-    return newThrowCmd;
+    return new ThrowCmd(breakCmd.tok, new IdentifierExpr(Token.NoToken, "ExBreak"), catchStmt);
   }
 
   /// <summary>
@@ -292,14 +288,12 @@ public partial class ThrowCmd : ReturnCmd
     List<IdentifierExpr> exList = new List<IdentifierExpr>();
     exList.Add(new IdentifierExpr(Token.NoToken, "ExContinue"));
     CatchStmt catchStmt = new CatchStmt(Token.NoToken, exList, continueEnclosure.LabelName + "_back");
-    ThrowCmd newThrowCmd = new ThrowCmd(continueCmd.tok, new IdentifierExpr(Token.NoToken, "ExContinue"), catchStmt);
-    return newThrowCmd;
+    return new ThrowCmd(continueCmd.tok, new IdentifierExpr(Token.NoToken, "ExContinue"), catchStmt);
   }
 
   public override Absy StdDispatch(StandardVisitor visitor) {
     Contract.Assert(visitor.TargetLang == Visitor.Lang.QEDPL);
-    ThrowCmd result = visitor.VisitThrowCmd(this);
-    return result;
+    return visitor.VisitThrowCmd(this);
   }
 }
 

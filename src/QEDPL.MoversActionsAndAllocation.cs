@@ -21,8 +21,7 @@ namespace Microsoft.Boogie
 		  get
 		  {
 		    Contract.Ensures(Contract.Result<bool>() == (RightFixed && LeftFixed));
-		    var BothFixed = RightFixed && LeftFixed;
-		    return BothFixed;
+		    return RightFixed && LeftFixed;
 		  }
 		  // Setting this writes both Fixed flags. Reading it is true only when both flags hold.
 		  set
@@ -36,8 +35,7 @@ namespace Microsoft.Boogie
 		  [Pure]
 		  get
 		  {
-		    var None = !(Right || Left);
-		    return None;
+		    return !(Right || Left);
 		  }
 		  // Only true is a meaningful assignment, and it clears both directions. Assigning false
 		  // trips a debug assertion and changes nothing.
@@ -58,8 +56,7 @@ namespace Microsoft.Boogie
 		  [Pure]
 		  get
 		  {
-		    var Both = Right && Left;
-		    return Both;
+		    return Right && Left;
 		  }
 		  // Only true is meaningful, and it sets both directions. Assigning false only asserts in
 		  // debug builds.
@@ -88,8 +85,6 @@ namespace Microsoft.Boogie
 		private MoverType(bool right, bool left)
 		{
 		  RightFixed = LeftFixed = false;
-		  Right = Left = false;
-		  RightFixed = LeftFixed = false;
 		  Right = right; Left = left;
 		}
 
@@ -101,8 +96,7 @@ namespace Microsoft.Boogie
 		{
 		  get
 		  {
-		    MoverType rightMover = new MoverType(true, false);
-		    return rightMover;
+		    return new MoverType(true, false);
 		  }
 		}
 
@@ -110,8 +104,7 @@ namespace Microsoft.Boogie
 		{
 		  get
 		  {
-		    MoverType leftMover = new MoverType(false, true);
-		    return leftMover;
+		    return new MoverType(false, true);
 		  }
 		}
 
@@ -119,8 +112,7 @@ namespace Microsoft.Boogie
 		{
 		  get
 		  {
-		    MoverType bothMover = new MoverType(true, true);
-		    return bothMover;
+		    return new MoverType(true, true);
 		  }
 		}
 
@@ -128,8 +120,7 @@ namespace Microsoft.Boogie
 		{
 		  get
 		  {
-		    MoverType nonMover = new MoverType(false, false);
-		    return nonMover;
+		    return new MoverType(false, false);
 		  }
 		}
 
@@ -270,9 +261,7 @@ namespace Microsoft.Boogie
 		/// </summary>
 		public static MoverType ComposeLoop(MoverType fmover)
 		{
-		  MoverType loopMover = fmover?.Clone();
-
-		  return loopMover;
+		  return fmover?.Clone();
 		}
 
 		/// <summary>
@@ -381,8 +370,7 @@ namespace Microsoft.Boogie
         {
           // The counter is shared with the other APL statements, so labels stay unique across all
           // kinds. The first label produced is "Call_1".
-          string retLabel = "Call_" + ++APLStmt.APLStmtCounter;
-          return retLabel;
+          return "Call_" + ++APLStmt.APLStmtCounter;
         }
 
         public override string AssignLabel()
@@ -473,8 +461,7 @@ namespace Microsoft.Boogie
 
             GatedAction gActionNode = visitor.VisitGatedAction(this);
             Contract.Assert(gActionNode != null);
-            Absy node = gActionNode;
-            return node;
+            return gActionNode;
           }
       }
 
@@ -575,8 +562,7 @@ namespace Microsoft.Boogie
     		  {
     		      Contract.Requires(visitor != null);
     		      Contract.Assert(visitor.TargetLang == Visitor.Lang.QEDPL);
-    		      Absy havocCmd = visitor.VisitQHavocCmd(this);
-    		      return havocCmd;
+    		      return visitor.VisitQHavocCmd(this);
     		    }
         }
 
@@ -717,8 +703,7 @@ namespace Microsoft.Boogie
           Contract.Assert(visitor.TargetLang == Visitor.Lang.QEDPL);
           NewCmd newCmdNode = visitor.VisitNewCmd(this);
           Contract.Assert(newCmdNode != null);
-          Absy node = newCmdNode;
-          return node;
+          return newCmdNode;
       }
     }
     }
