@@ -420,8 +420,8 @@ public partial class FieldAssignLhs : AssignLhs
     this.record = recd;
     // The record comes from FieldSelect.Typecheck; the field's backing map variable is looked up
     // by name, and a null result means the record has no such field.
-    Variable fdVar = this.record.GetFieldMap(this.fieldName);
-    if (fdVar == null)
+    Variable fieldMap = this.record.GetFieldMap(this.fieldName);
+    if (fieldMap == null)
     {
       tc.Error(tok, "ERROR: Field name is invalid: " + this.record.Name + "." + this.fieldName);
     }
@@ -429,7 +429,7 @@ public partial class FieldAssignLhs : AssignLhs
     {
       // The field assignment is carried out as an assignment to the field's map variable, so
       // fieldMapLhs is what later turns the store into a simple assignment.
-      this.fieldMapLhs = new SimpleAssignLhs(tok, new IdentifierExpr(Token.NoToken, fdVar));
+      this.fieldMapLhs = new SimpleAssignLhs(tok, new IdentifierExpr(Token.NoToken, fieldMap));
       this.fieldMapLhs.Typecheck(tc);
       //Added for proc framing
       if (tc.Frame != null)
@@ -438,14 +438,14 @@ public partial class FieldAssignLhs : AssignLhs
         foreach (IdentifierExpr id in tc.Frame)
         {
           Contract.Assert(id != null);
-          if (id.Decl == fdVar)
+          if (id.Decl == fieldMap)
           {
             exists = true;
             break;
           }
         }
         if (!exists)
-          tc.Frame.Add(new IdentifierExpr(Token.NoToken, fdVar));
+          tc.Frame.Add(new IdentifierExpr(Token.NoToken, fieldMap));
       }
     }
   }

@@ -47,14 +47,14 @@ namespace Microsoft.Boogie {
         if (v == null) {
           tc.Error(this.tok, "ERROR: Field name is invalid: " + this.record.Name + ".alloc");
         } else {
-          bool flag = false;
+          bool allocInFrame = false;
           foreach (IdentifierExpr ie in tc.Frame) {
             if (ie.Decl == v) {
-              flag = true;
+              allocInFrame = true;
               break;
             }
           }
-          if (!flag) {
+          if (!allocInFrame) {
             tc.Frame.Add(new IdentifierExpr(Token.NoToken, v));
           }
           v = this.record.GetFieldMap("owner");
@@ -71,32 +71,32 @@ namespace Microsoft.Boogie {
     /// unowned.
     /// </summary>
     public static CmdSeq Desugar(FreeCmd freeCmd) {
-      CmdSeq c = new CmdSeq();
+      CmdSeq cmds = new CmdSeq();
 
-      Expr tid = new IdentifierExpr(Token.NoToken, "tid", new UnresolvedTypeIdentifier(Token.NoToken, "TID" ));
-      Expr Alloc = new IdentifierExpr(Token.NoToken, "Alloc", new UnresolvedTypeIdentifier(Token.NoToken, "AllocType"));
-      Expr Dealloc = new IdentifierExpr(Token.NoToken, "Dealloc", new UnresolvedTypeIdentifier(Token.NoToken, "AllocType"));
-      Record rld = freeCmd.record;
-      Expr fieldAccess = freeCmd.obj;
-      Debug.Assert(rld != null);
-      IdentifierExpr ex = rld.GetFieldMapExpr("alloc");
-      Debug.Assert(ex != null && ex.Decl != null);
+      Expr tidExpr = new IdentifierExpr(Token.NoToken, "tid", new UnresolvedTypeIdentifier(Token.NoToken, "TID" ));
+      Expr allocExpr = new IdentifierExpr(Token.NoToken, "Alloc", new UnresolvedTypeIdentifier(Token.NoToken, "AllocType"));
+      Expr deallocExpr = new IdentifierExpr(Token.NoToken, "Dealloc", new UnresolvedTypeIdentifier(Token.NoToken, "AllocType"));
+      Record record = freeCmd.record;
+      Expr objExpr = freeCmd.obj;
+      Debug.Assert(record != null);
+      IdentifierExpr mapExpr = record.GetFieldMapExpr("alloc");
+      Debug.Assert(mapExpr != null && mapExpr.Decl != null);
       // The check must come before the map update, because after the update the alloc entry always
       // reads Dealloc and the check would test the new value.
-      c.Add(new AssertCmd(Token.NoToken, Expr.Eq(Expr.Select(ex, fieldAccess), Alloc)));
+      cmds.Add(new AssertCmd(Token.NoToken, Expr.Eq(Expr.Select(mapExpr, objExpr), allocExpr)));
       // A second free of the same object fails the assertion above, because its alloc entry is
       // then Dealloc rather than Alloc.
-      c.Add(Cmd.MapAssign(Token.NoToken, ex, fieldAccess, Dealloc));
+      cmds.Add(Cmd.MapAssign(Token.NoToken, mapExpr, objExpr, deallocExpr));
 
-      ex = rld.GetFieldMapExpr("owner");
-      Debug.Assert(ex != null && ex.Decl != null);
+      mapExpr = record.GetFieldMapExpr("owner");
+      Debug.Assert(mapExpr != null && mapExpr.Decl != null);
       // Only the owning thread may free; the owner entry is compared against the current thread id
       // before it is cleared.
-      c.Add(new AssertCmd(Token.NoToken, Expr.Eq(Expr.Select(ex, fieldAccess), tid)));
+      cmds.Add(new AssertCmd(Token.NoToken, Expr.Eq(Expr.Select(mapExpr, objExpr), tidExpr)));
       // Owner 0 is written as the value for no owner once the object is freed.
-      c.Add(Cmd.MapAssign(Token.NoToken, ex, fieldAccess, Expr.Literal(0)));
+      cmds.Add(Cmd.MapAssign(Token.NoToken, mapExpr, objExpr, Expr.Literal(0)));
 
-      return c;
+      return cmds;
     }
 
     public override Absy StdDispatch(StandardVisitor visitor) {

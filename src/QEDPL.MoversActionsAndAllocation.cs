@@ -241,18 +241,18 @@ namespace Microsoft.Boogie
 		{
 		  if (fmover == null || smover == null) return null;
 
-		  MoverType nmMover = null;
+		  MoverType parMover = null;
 
 		  if (fmover.Equals(smover))
-		    nmMover = fmover;
+		    parMover = fmover;
 		  else
 		  {
 		    if (fmover.Both || smover.Both)
 		    {
-		      nmMover = MoverType.NonMover;
+		      parMover = MoverType.NonMover;
 		    }
 		  }
-		  return nmMover;
+		  return parMover;
 		}
 
 		/// <summary>
@@ -608,14 +608,14 @@ namespace Microsoft.Boogie
             if (allocMap == null) {
               tc.Error(tok, "Field name is invalid: " + record.Name + ".alloc");
             } else {
-              bool addAlloc = false;
+              bool allocInFrame = false;
               foreach (IdentifierExpr id in tc.Frame) {
                 if (id.Decl == allocMap) {
-                  addAlloc = true;
+                  allocInFrame = true;
                   break;
                 }
               }
-              if (!addAlloc) {
+              if (!allocInFrame) {
                 tc.Frame.Add(new IdentifierExpr(Token.NoToken, allocMap));
               }
               Variable ownerMap = record.GetFieldMap("owner");
@@ -667,7 +667,7 @@ namespace Microsoft.Boogie
         Expr tidExpr = new IdentifierExpr(Token.NoToken, "tid", new UnresolvedTypeIdentifier(Token.NoToken, "TID"));
 
         Expr allocExpr = new IdentifierExpr(Token.NoToken, "Alloc", new UnresolvedTypeIdentifier(Token.NoToken, "AllocType"));
-        Expr cAllocExpr = new IdentifierExpr(Token.NoToken, "Dealloc", new UnresolvedTypeIdentifier(Token.NoToken, "AllocType"));
+        Expr deallocExpr = new IdentifierExpr(Token.NoToken, "Dealloc", new UnresolvedTypeIdentifier(Token.NoToken, "AllocType"));
 
         Record record = newCmd.record;
         Expr assignLhsExpr = newCmd.assignLhs.AsExpr;
@@ -682,7 +682,7 @@ namespace Microsoft.Boogie
         // to Alloc. This keeps the new object distinct from live ones.
         retCmdSeq.Add(new AssumeCmd(Token.NoToken, Expr.Eq(Expr.Select(allocMapExpr,
                                                                   assignLhsExpr),
-                                                          cAllocExpr)));
+                                                          deallocExpr)));
         retCmdSeq.Add(Cmd.MapAssign(Token.NoToken, allocMapExpr, assignLhsExpr, allocExpr));
 
         // 3. For owner, we do not need to do this; but we do

@@ -96,8 +96,8 @@ namespace Microsoft.Boogie
             // the record's alloc map, so that map must appear in the frame.
             if (tc.Frame != null)
             {
-                Variable allocConstant = this.record.GetFieldMap("alloc");
-                if (allocConstant == null)
+                Variable allocMap = this.record.GetFieldMap("alloc");
+                if (allocMap == null)
                 {
                     tc.Error(tok, "Field name is invalid: " + this.record.Name + ".alloc");
                 }
@@ -108,11 +108,11 @@ namespace Microsoft.Boogie
                     // do not duplicate frame entries.
                     foreach (IdentifierExpr e in tc.Frame)
                     {
-                        if (e.Decl == allocConstant)
+                        if (e.Decl == allocMap)
                             found = true;
                     }
                     if (found == false)
-                        tc.Frame.Add(new IdentifierExpr(Token.NoToken, allocConstant));
+                        tc.Frame.Add(new IdentifierExpr(Token.NoToken, allocMap));
                 }
             }
         }
@@ -131,14 +131,14 @@ namespace Microsoft.Boogie
             Contract.Requires(vars != null);
             Contract.Assert(this.record != null);
 
-            Variable allocConstant = this.record.GetFieldMap("alloc");
-            if (allocConstant == null)
+            Variable allocMap = this.record.GetFieldMap("alloc");
+            if (allocMap == null)
             {
                 Console.WriteLine("ERROR: Field name is invalid: " + this.record.Name + ".alloc");
             }
             else
             {
-                vars.Add(allocConstant);
+                vars.Add(allocMap);
             }
         }
 
@@ -191,8 +191,8 @@ namespace Microsoft.Boogie
             {
                 // Freeing also changes the alloc map, so it is added to the frame once, as in
                 // allocation.
-                Variable allocConstant = this.record.GetFieldMap("alloc");
-                if (allocConstant == null)
+                Variable allocMap = this.record.GetFieldMap("alloc");
+                if (allocMap == null)
                 {
                     tc.Error(tok, "ERROR: Field name is invalid: " + this.record.Name + ".alloc");
                 }
@@ -201,11 +201,11 @@ namespace Microsoft.Boogie
                     bool found = false;
                     foreach (IdentifierExpr e in tc.Frame)
                     {
-                        if (e.Decl == allocConstant)
+                        if (e.Decl == allocMap)
                             found = true;
                     }
                     if (found == false)
-                        tc.Frame.Add(new IdentifierExpr(Token.NoToken, allocConstant));
+                        tc.Frame.Add(new IdentifierExpr(Token.NoToken, allocMap));
                 }
             }
         }
@@ -235,14 +235,14 @@ namespace Microsoft.Boogie
             Contract.Requires(vars != null);
             Contract.Assert(this.record != null);
 
-            Variable allocConstant = this.record.GetFieldMap("alloc");
-            if (allocConstant == null)
+            Variable allocMap = this.record.GetFieldMap("alloc");
+            if (allocMap == null)
             {
                 Console.WriteLine("ERROR: Field name is invalid: " + this.record.Name + ".alloc");
             }
             else
             {
-                vars.Add(allocConstant);
+                vars.Add(allocMap);
             }
         }
     }
@@ -393,8 +393,8 @@ namespace Microsoft.Boogie
             List<IdentifierExpr> exs = new List<IdentifierExpr>();
             exs.Add(new IdentifierExpr(Token.NoToken, "ExBreak"));
             // break "j_done" is sematically equivalent to, "catch ExBreak { goto j_done; }"
-            CatchStmt t = new CatchStmt(Token.NoToken, exs, b.LabelName + "_done");
-            ThrowCmd throwCmd = new ThrowCmd(breakCmd.tok, new IdentifierExpr(Token.NoToken, "ExBreak"), t);
+            CatchStmt catchStmt = new CatchStmt(Token.NoToken, exs, b.LabelName + "_done");
+            ThrowCmd throwCmd = new ThrowCmd(breakCmd.tok, new IdentifierExpr(Token.NoToken, "ExBreak"), catchStmt);
             return throwCmd;
         }
 
@@ -408,8 +408,8 @@ namespace Microsoft.Boogie
             List<IdentifierExpr> exs = new List<IdentifierExpr>();
             exs.Add(new IdentifierExpr(Token.NoToken, "ExContinue"));
             // continue "j_back" is sematically equivalent to, "catch ExContinue { goto j_back; }"
-            CatchStmt t = new CatchStmt(Token.NoToken, exs, b.LabelName + "_back");
-            ThrowCmd throwCmd = new ThrowCmd(continueCmd.tok, new IdentifierExpr(Token.NoToken, "ExContinue"), t);
+            CatchStmt catchStmt = new CatchStmt(Token.NoToken, exs, b.LabelName + "_back");
+            ThrowCmd throwCmd = new ThrowCmd(continueCmd.tok, new IdentifierExpr(Token.NoToken, "ExContinue"), catchStmt);
             return throwCmd;
         }
 
