@@ -468,6 +468,7 @@ public partial class FieldAssignLhs : AssignLhs
       else
         fieldSelect = Expr.FieldSelect(this.tok, this.obj, this.fieldName);
       fieldSelect.TypeParameters = this.TypeParameters;
+      Contract.Assert(fieldSelect != null);
       return fieldSelect;
     }
   }
